@@ -1,0 +1,31 @@
+using System;
+
+
+namespace AppBackend.Interfaces
+{
+    public interface INotification
+    {
+        NotificationType Type { get; }
+
+        string Code { get; }
+        string Message { get; } //Do wyświetlenia użytkownikowi i trafi do logu
+        /// <summary>
+        /// DevMessage holds debug details and is kept separate from Message.
+        /// </summary>
+        string DevMessage { get; } //Jakieś szczegóły do ewentualnego debugowania. Oddzielne od Message. 
+    }
+
+    public interface IReaderProgress
+    {
+        /// <summary>
+        /// Progress counts processed units out of Total, so a UI can show Progress/Total.
+        /// </summary>
+        int Progress { get; }
+        int Total { get; }
+
+        /// <summary>
+        /// Określa etykietę pokazywaną podczas odczytywania pliku.
+        /// </summary>
+        string Label { get; }
+    }
+}
