@@ -599,7 +599,7 @@ namespace AppBackend
         /// <returns>Znormalizowane dane źródłowe</returns>
         public ISourceData ReadAllSourceFiles()
         {
-            if (Config.System.FinishAfterImportPhase < ImportPhase.VERIFICATION_OF_SOURCE_DATA)
+            if (Config.System.FinishAfterImportPhase < ImportPhase.READING_SOURCE_FILES)
             {
                 return SourceData;
             }

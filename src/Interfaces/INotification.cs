@@ -14,18 +14,4 @@ namespace AppBackend.Interfaces
         /// </summary>
         string DevMessage { get; } //Jakieś szczegóły do ewentualnego debugowania. Oddzielne od Message. 
     }
-
-    public interface IReaderProgress
-    {
-        /// <summary>
-        /// Progress counts processed units out of Total, so a UI can show Progress/Total.
-        /// </summary>
-        int Progress { get; }
-        int Total { get; }
-
-        /// <summary>
-        /// Określa etykietę pokazywaną podczas odczytywania pliku.
-        /// </summary>
-        string Label { get; }
-    }
 }

@@ -200,6 +200,9 @@ namespace AppBackend.Interfaces
         int Progress { get; set; }
         int Total { get; set; }
 
+        /// <summary>
+        /// Określa etykietę pokazywaną podczas odczytywania pliku.
+        /// </summary>
         string Label { get; set; }
     }
 
