@@ -61,6 +61,7 @@ namespace AppBackend
         public void ClearConfig()
         {
             Config = new Config();
+            ConfigurationChanged?.Invoke(this, Config);
         }
 
         /// <summary>
@@ -69,6 +70,7 @@ namespace AppBackend
         public void ClearSourceData()
         {
             SourceData = new SourceData(Config);
+            SourceDataChanged?.Invoke(this, SourceData);
         }
 
         /// <summary>
@@ -630,6 +632,7 @@ namespace AppBackend
                 }
             }
             Notification?.Invoke(this, new Notification(NotificationType.INFO, "READ_SOURCE_FILE_END", $"(Faza 2/{Config.System.PhaseCount}: WER_DANE) Zakończono weryfikację plików z danymi źródłowymi", $"(Faza 2/{Config.System.PhaseCount}: WER_DANE) Zakończono weryfikację plików z danymi źródłowymi"));
+            SourceDataChanged?.Invoke(this, SourceData);
 
             return SourceData;
         }
@@ -689,6 +692,7 @@ namespace AppBackend
                 notification = new Notification(NotificationType.EXCEPTION, ex.Code, ex.Message, ex.DevMessage);
                 Notification?.Invoke(this, notification);
             }
+            ConfigurationChanged?.Invoke(this, Config);
 
             return Config;
         }
@@ -711,6 +715,7 @@ namespace AppBackend
         public void SetConfig(IConfig config)
         {
             Config = config;
+            ConfigurationChanged?.Invoke(this, Config);
         }
 
         /// <summary>
@@ -813,6 +818,7 @@ namespace AppBackend
             notification = new Notification(NotificationType.INFO, "R2P_IMPORT_VALIDATION_END", $"(Faza 3/{Config.System.PhaseCount}: WAL_IMP) Zakończono walidację importu", $"(Faza 3/{Config.System.PhaseCount}: WAL_IMP) Zakończono walidację importu");
             notifications.Add(notification);
             Notification?.Invoke(this, notification);
+            SourceDataValidated?.Invoke(this, SourceData);
             return notifications;
         }
 
