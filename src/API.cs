@@ -144,9 +144,7 @@ namespace AppBackend
             SetTableFieldAsInteger(TbHandlers[2], "X_ISkladnik", Config.WageComponentMappings.GetByGalvedexNr(comp.Number).R2PId.Value);
             SetTableFieldAsDate(TbHandlers[2], "Od", comp.StartDate);
             SetTableFieldAsDate(TbHandlers[2], "Do", comp.EndDate);
-            // The decimal amount is narrowed to float, so amounts with many significant digits can
-            // lose precision when stored.
-            SetTableFieldAsFloat(TbHandlers[2], "Kwota", (float)comp.Amount);
+            SetTableFieldAsFloat(TbHandlers[2], "Kwota", (double)comp.Amount);
             SetTableFieldAsInteger(TbHandlers[2], "X_F7", workerX_F7);
             SetTableFieldAsInteger(TbHandlers[2], "X_IHistoria", historyId);
 
@@ -185,7 +183,7 @@ namespace AppBackend
                 return false;
             }
 
-            SetTableFieldAsFloat(TbHandlers[2], "Kwota", (float)comp.Amount);
+            SetTableFieldAsFloat(TbHandlers[2], "Kwota", (double)comp.Amount);
             SetTableFieldAsDate(TbHandlers[2], "Od", comp.StartDate);
             SetTableFieldAsDate(TbHandlers[2], "Do", comp.EndDate);
             if (!TablePost(TbHandlers[2]))
@@ -508,22 +506,22 @@ namespace AppBackend
                         {
                             // Zawsze edytuj pierwszy napotkany
                             TableLocate(TbHandlers[2], "X_I", allCompsInR2P[0].ID);
-                            // Only allCompsInR2P[0], the lowest ID, is edited. It is not marked
-                            // Changed, so the loop below deletes it together with the rest unless
-                            // the next source component is identical.
+                            // Only allCompsInR2P[0], the lowest ID, is edited. It is marked
+                            // Changed, so the next source components do not match it again.
                             if (EditComponent(comp, notifications))
                             {
+                                allCompsInR2P[0].Changed = true;
                                 edited++;
                                 R2PImportProgress?.Invoke(this, new R2PImportProgressEventArgs(ileSkladnikow, wykonaneSkladniki, worker, comp, null));
                             }
 
-                            // When the next source component is identical, the records are left
-                            // for it. The last component of the run then edits the first record
-                            // again and deletes every match.
+                            // When the next source component is identical, the other records are
+                            // left for it to edit. The last component of the run deletes the
+                            // other matches, and keeps the record it edited.
                             if (!identicalWithNextOne)
                             {
                                 // Usuń wszystkie powtórzone
-                                foreach (var tableComp in allCompsInR2P)
+                                foreach (var tableComp in allCompsInR2P.Skip(1))
                                 {
                                     // Usuwanie powtórzone
                                     TableLocate(TbHandlers[2], "X_I", tableComp.ID);
@@ -613,10 +611,7 @@ namespace AppBackend
 
             Notification?.Invoke(this, new Notification(NotificationType.INFO, "READ_SOURCE_FILE_START", $"(Faza 2/{Config.System.PhaseCount}: WER_DANE) Weryfikacja plików z danymi źródłowymi...", $"(Faza 2/{Config.System.PhaseCount}: WER_DANE) Weryfikacja plików z danymi źródłowymi..."));
 
-            // ToList() makes a copy, so these Clear calls leave the source data's own collections
-            // unchanged. Data from an earlier read stays unless ClearSourceData was called.
-            SourceData.Workers.ToList().Clear();
-            SourceData.SourceFiles.ToList().Clear();
+            SourceData = new SourceData(Config);
             foreach (var fileInDirectory in GetSourceFiles())
             {
                 Notification?.Invoke(this, new Notification(NotificationType.INFO, "READ_SOURCE_FILE", "Plik: " + fileInDirectory, "Plik: " + fileInDirectory));
@@ -650,6 +645,8 @@ namespace AppBackend
                 return Config;
             }
 
+            IsErrorReadConfig = false;
+            IsErrorValidateConfig = false;
             // Every config exception is reported and sets an error flag instead of propagating.
             // That flag then makes the later phases return early.
             try

@@ -63,5 +63,19 @@ namespace AppBackend.Tests
             Assert.Equal(NotificationType.EXCEPTION, notification.Type);
             Assert.Equal(code, notification.Code);
         }
+
+        [Fact]
+        public void ReadConfigOfGoodFileAfterBadOneClearsError()
+        {
+            using var files = new TestFiles();
+            files.ReadConfig(TestFiles.Config("Zrodla").Replace("<ZakonczNa>-", "<ZakonczNa>X"));
+            Assert.True(files.Api.IsConfigError());
+
+            files.ReadConfig(TestFiles.Config(System.IO.Path.Combine(files.Folder, "Zrodla")));
+            files.Write("Zrodla/a.xml", TestFiles.SourceFile(TestFiles.Worker("Jan", "Kowalski", TestFiles.Component("20", "7"))));
+
+            Assert.False(files.Api.IsConfigError());
+            Assert.Equal("Jan", files.Api.ReadAllSourceFiles().Workers.Single().FirstName);
+        }
     }
 }

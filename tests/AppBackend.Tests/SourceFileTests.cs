@@ -71,6 +71,23 @@ namespace AppBackend.Tests
         }
 
         [Fact]
+        public void ReadAllSourceFilesTwiceGivesTheSameData()
+        {
+            using var files = new TestFiles();
+            files.ReadConfig(TestFiles.Config(Path.Combine(files.Folder, "Zrodla")));
+            files.Write("Zrodla/a.xml", TestFiles.SourceFile(TestFiles.Worker("Jan", "Kowalski", TestFiles.Component("10", "100"), TestFiles.Component("20", "7"))));
+            files.Write("Zrodla/b.xml", TestFiles.SourceFile(TestFiles.Worker("Jan", "Kowalski", TestFiles.Component("10", "30"))));
+            System.Func<ISourceData, string> describe = data => string.Join("; ", data.Workers.Select(x => x + ": " + string.Join(", ", x.WageComponents)));
+
+            var first = describe(files.Api.ReadAllSourceFiles());
+            var second = files.Api.ReadAllSourceFiles();
+
+            Assert.Equal(first, describe(second));
+            Assert.Contains("kwota 130", first);
+            Assert.Equal(2, second.SourceFiles.Count());
+        }
+
+        [Fact]
         public void ReadAllSourceFilesReportsMissingFolderAndBadFile()
         {
             using var files = new TestFiles();
