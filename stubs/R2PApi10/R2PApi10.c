@@ -9,6 +9,7 @@
  * Strings are UTF-16 both ways; bool results are 4-byte ints. Built by R2PApi10.targets with gcc
  * as libR2PApi10.dll.so, the name that DllImport("R2PApi10.dll") finds on Linux.
  */
+#include <iconv.h>
 #include <stdio.h>
 #include <string.h>
 #include <sys/stat.h>
@@ -20,42 +21,20 @@ static char binPath[4096];
 static int connected;
 static char16_t lastError[ERROR_SIZE];
 
-/* UTF-16 to UTF-8, for the file system. */
+/* UTF-16 to UTF-8, for the file system, through glibc's iconv. */
 static void ToUtf8(const char16_t *in, char *out, size_t size)
 {
-    size_t n = 0;
-    for (; in != NULL && *in != 0 && n + 4 < size; in++)
-    {
-        unsigned long c = *in;
-        if (c >= 0xD800 && c < 0xDC00 && in[1] >= 0xDC00 && in[1] < 0xE000)
-        {
-            c = 0x10000 + ((c - 0xD800) << 10) + (in[1] - 0xDC00);
-            in++;
-        }
-        if (c < 0x80)
-        {
-            out[n++] = (char)c;
-        }
-        else if (c < 0x800)
-        {
-            out[n++] = (char)(0xC0 | c >> 6);
-            out[n++] = (char)(0x80 | (c & 0x3F));
-        }
-        else if (c < 0x10000)
-        {
-            out[n++] = (char)(0xE0 | c >> 12);
-            out[n++] = (char)(0x80 | (c >> 6 & 0x3F));
-            out[n++] = (char)(0x80 | (c & 0x3F));
-        }
-        else
-        {
-            out[n++] = (char)(0xF0 | c >> 18);
-            out[n++] = (char)(0x80 | (c >> 12 & 0x3F));
-            out[n++] = (char)(0x80 | (c >> 6 & 0x3F));
-            out[n++] = (char)(0x80 | (c & 0x3F));
-        }
-    }
-    out[n] = 0;
+    size_t inLength = 0;
+    char *inBytes = (char *)in;
+    size_t outLength = size - 1;
+    iconv_t converter = iconv_open("UTF-8", "UTF-16LE");
+
+    while (in[inLength] != 0)
+        inLength++;
+    inLength *= sizeof *in;
+    iconv(converter, &inBytes, &inLength, &out, &outLength);
+    iconv_close(converter);
+    *out = 0;
 }
 
 /* Sets the text that GetLastError gives: the message, then the detail (both may be NULL). */
