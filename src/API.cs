@@ -456,6 +456,7 @@ namespace AppBackend
                                                     else
                                                     {
                                                         deleted++;
+                                                        compInR2P.Changed = true;
                                                     }
                                                 }
                                             }
@@ -475,11 +476,11 @@ namespace AppBackend
                             }
                         }
 
-                        // Records are matched by a hash that ignores the amount, so a record with
-                        // the same key and dates but a different amount counts as the same
+                        // Records are matched on number and dates, ignoring the amount, so a record
+                        // with the same number and dates but a different amount counts as the same
                         // component and gets its amount overwritten. Records already changed in
                         // this run are excluded.
-                        var allCompsInR2P = components.Where(x => x.GetHashCodeWithoutAmount() == comp.GetHashCodeWithoutAmount() && !x.Changed).ToList();
+                        var allCompsInR2P = components.Where(x => x.Number == comp.Number && x.StartDate == comp.StartDate && x.EndDate == comp.EndDate && !x.Changed).ToList();
 
                         // Nie znaleziono ten sam składnik z tą samą datą
                         if (allCompsInR2P.Count() == 0)
@@ -537,6 +538,7 @@ namespace AppBackend
                                     else
                                     {
                                         deleted++;
+                                        tableComp.Changed = true;
                                     }
                                 }
                             }
@@ -777,15 +779,15 @@ namespace AppBackend
 
                     foreach (var comp in sourceDataWorker.WageComponents)
                     {
-                        // If no mapping exists for comp.Number, the R2PId access below fails with
-                        // an exception.
+                        // A component whose number has no mapping is reported and dropped like one
+                        // whose R2PId record is missing.
                         var wageCompMapping = Config.WageComponentMappings.GetByGalvedexNr(comp.Number);
                         // Gdy odnaleziono składnik w konfiguracji, to wykonaj wiersz
-                        if (!TableLocate(TbHandlers[3], "X_I", wageCompMapping.R2PId.Value))
+                        if (wageCompMapping == null || !TableLocate(TbHandlers[3], "X_I", wageCompMapping.R2PId.Value))
                         {
                             var error = new StringBuilder(16384);
                             GetLastError(error);
-                            notification = new Notification(NotificationType.ERROR, "R2P_IMPORT_VALIDATION_COMP_NOT_FOUND", $"Nie udało się odnaleźć składnika R2PID {wageCompMapping.R2PId} NrGalvedex {wageCompMapping.GalvedexNr}", $"Nie udało się odnaleźć składnika R2PID {wageCompMapping.R2PId} NrGalvedex {wageCompMapping.GalvedexNr}");
+                            notification = new Notification(NotificationType.ERROR, "R2P_IMPORT_VALIDATION_COMP_NOT_FOUND", $"Nie udało się odnaleźć składnika R2PID {wageCompMapping?.R2PId} NrGalvedex {comp.Number}", $"Nie udało się odnaleźć składnika R2PID {wageCompMapping?.R2PId} NrGalvedex {comp.Number}");
                             notifications.Add(notification);
                             Notification?.Invoke(this, notification);
                         }

@@ -768,7 +768,7 @@ namespace AppBackend
                             // one entry. For example, two entries with number 10 and the same
                             // dates, for 100.50 and 20, become one entry of 120.50. The first
                             // entry found keeps its object and takes the summed amount.
-                            SourceDataWorkerWageComponent foundComponent = currentWorkerWageComponents.Find(x => x.GetHashCodeWithoutAmount() == currentWageComponent.GetHashCodeWithoutAmount());
+                            SourceDataWorkerWageComponent foundComponent = currentWorkerWageComponents.Find(x => x.Number == currentWageComponent.Number && x.StartDate == currentWageComponent.StartDate && x.EndDate == currentWageComponent.EndDate);
                             if (foundComponent != null)
                             {
                                 // This mutates the component already in the list, so it takes on

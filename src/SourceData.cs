@@ -57,7 +57,7 @@ namespace AppBackend
                             // Components already held by the worker are matched on number and date
                             // range, ignoring the amount. For example, 100 and 50 for the same
                             // number and dates become 150.
-                            var existingComponent = existingWageComponasnts.Find(x => x.GetHashCodeWithoutAmount() == comp.GetHashCodeWithoutAmount());
+                            var existingComponent = existingWageComponasnts.Find(x => x.Number == comp.Number && x.StartDate == comp.StartDate && x.EndDate == comp.EndDate);
                             if (existingComponent is null)
                             {
                                 // Add component

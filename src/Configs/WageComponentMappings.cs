@@ -48,9 +48,7 @@ namespace AppBackend.Configs
                 );
             XPathNavigator nava = null;
 
-            // The path starts with "//", so it searches the whole document from the root, not only
-            // the children of node.
-            foreach (XPathNavigator item in node.Select("//Skladnik"))
+            foreach (XPathNavigator item in node.Select("Skladnik"))
             {
                 // Default values
                 WageComponentMapping wage = new WageComponentMapping {
@@ -82,11 +80,9 @@ namespace AppBackend.Configs
                     );
                 try
                 {
-                    // int.Parse also throws OverflowException for out-of-range values, and that
-                    // exception is not converted into a ConfigValidateException here.
                     wage.R2PId = int.Parse(nava.Value);
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     throw new ConfigValidateException(
                         code: "COMP_C_IDR2P_INVALID",
@@ -106,7 +102,7 @@ namespace AppBackend.Configs
                 {
                     wage.GalvedexNr = int.Parse(nava.Value);
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     throw new ConfigValidateException(
                         code: "COMP_C_NRINELO_INVALID",

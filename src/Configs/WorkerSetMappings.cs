@@ -35,7 +35,7 @@ namespace AppBackend.Configs
         {
             if (node == null)
             {
-                throw new ConfigNotFoundException("WORK_C_MISS_NODE_WORKERS", "Nie odnaleziono tagu <MapowaniePracowników>", "Nie odnaleziono tagu <MapowaniePracowników>");
+                throw new ConfigNodeNotFoundException("WORK_C_MISS_NODE_WORKERS", "Nie odnaleziono tagu <MapowaniePracowników>", "Nie odnaleziono tagu <MapowaniePracowników>");
             }
 
             string[] nodes = new string[]
@@ -62,9 +62,7 @@ namespace AppBackend.Configs
             // otherwise a field missing in one set would inherit the value from the previous set.
             bool[] criteria = new bool[CriteriaSize];
 
-            // The path starts with //, so it searches the whole document, not only the children of
-            // node.
-            foreach (System.Xml.XPath.XPathNavigator setNode in node.Select("//ZestawMapujacy"))
+            foreach (System.Xml.XPath.XPathNavigator setNode in node.Select("ZestawMapujacy"))
             {
                 WorkerSetMapping set = new WorkerSetMapping();
                 // The set is added before it is validated, so if a later check throws, the list
@@ -88,11 +86,10 @@ namespace AppBackend.Configs
                 {
 
                     // int.Parse throws FormatException for text like "abc" and OverflowException
-                    // for values beyond the int range; only the first is turned into a config
-                    // error.
+                    // for values beyond the int range; both are turned into a config error.
                     set.Priority = int.Parse(setNode.SelectSingleNode("@priorytet").Value);
                 }
-                catch (FormatException)
+                catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                 {
                     throw new ConfigValidateException("WORK_C_PRIORITY_INVALID",
                         $"Zestaw mapujący pracowników ma niepoprawna wartość atrybutu priorytet (linia {((System.Xml.IXmlLineInfo)setNode).LineNumber})",

@@ -160,13 +160,13 @@ namespace AppBackend.R2P
         public static extern void TableRefresh(int Handle, bool Lookups = false, bool Force = false);
 
         /// <summary>
-        /// Value is an immutable string parameter, so anything the native side writes into it
-        /// cannot reach the caller.
+        /// The native side writes the field name into Value, so the caller gives it enough
+        /// capacity before the call.
         /// </summary>
         [DllImport(path, EntryPoint = "GetTableFieldName")]
         public static extern bool GetTableFieldName(int Handle,
             [MarshalAs(UnmanagedType.LPWStr)] String DisplName,
-            [MarshalAs(UnmanagedType.LPWStr)] String Value);
+            [MarshalAs(UnmanagedType.LPWStr)] StringBuilder Value);
 
         /// <summary>
         /// The handle is released with QueryClose, not TableClose.
@@ -310,11 +310,11 @@ namespace AppBackend.R2P
         public static extern void GetDaneXConnectionString(StringBuilder Value);
 
         /// <summary>
-        /// Value is an immutable string, so the date format written by the native side never
-        /// reaches the caller.
+        /// The native side writes the date format into Value, so the caller gives it enough
+        /// capacity before the call.
         /// </summary>
         [DllImport(path, EntryPoint = "GetSQLDateFormat")]
-        public static extern void GetSQLDateFormat([MarshalAs(UnmanagedType.LPWStr)] String Value);
+        public static extern void GetSQLDateFormat([MarshalAs(UnmanagedType.LPWStr)] StringBuilder Value);
 
         [DllImport(path, EntryPoint = "GetUserIniString")]
         public static extern void GetUserIniString(

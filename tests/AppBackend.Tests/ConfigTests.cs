@@ -38,6 +38,17 @@ namespace AppBackend.Tests
             Assert.Null(config.WageComponentMappings.GetByGalvedexNr(99));
         }
 
+        [Fact]
+        public void ReadConfigReadsWorkerSetsOnlyFromTheirSection()
+        {
+            using var files = new TestFiles();
+            var config = files.ReadConfig(TestFiles.Config("Zrodla").Replace("</Konfiguracja>",
+                @"<Archiwum><ZestawMapujacy priorytet=""3""><X_I>TAK</X_I></ZestawMapujacy></Archiwum></Konfiguracja>"));
+
+            Assert.False(files.Api.IsConfigError());
+            Assert.Equal(new int?[] { 1, 2 }, config.WorkerSetMappings.WorkerSets.Select(x => x.Priority));
+        }
+
         [Theory]
         [InlineData("", "", "CONFIG_NOT_FOUND")]
         [InlineData("<IdFirmy>4</IdFirmy>", "", "SYS_C_MISS_NODE_COMPANYID")]
