@@ -303,7 +303,7 @@ namespace AppBackend
                 // These values are read while the cursors still sit on the worker and history
                 // records, before TbHandlers[2] is moved.
                 var x_f7 = GetTableFieldAsInteger(TbHandlers[0], "X_F7");
-                var x_i_wagecomponent = GetTableFieldAsInteger(TbHandlers[1], "X_I");
+                var historyId = GetTableFieldAsInteger(TbHandlers[1], "X_I");
                 notification = new Notification(NotificationType.INFO, "R2P_IMPORT_WORKER", "Import składników dla pracownika " + worker.ToString() + "...", "Import składników dla pracownika " + worker.ToString() + "...");
                 notifications.Add(notification);
                 Notification?.Invoke(this, notification);
@@ -319,13 +319,13 @@ namespace AppBackend
                 List<DBWorkerWageComponent> components = new List<DBWorkerWageComponent>();
 
                 // Pobierz wszystkie dane składników pracownika (zapisz do kopii)
-                TableLocate(TbHandlers[2], "X_IHistoria", x_i_wagecomponent); // Lokalizuj pierwszy rekord pracownika w tabeli składników
+                TableLocate(TbHandlers[2], "X_IHistoria", historyId); // Lokalizuj pierwszy rekord pracownika w tabeli składników
 
                 // The walk stops when the X_IHistoria value changes or the end of the table is
                 // reached. It only gathers every component of this history if the first
                 // TableLocate put the cursor on the first matching record and those records are
                 // contiguous.
-                while (GetTableFieldAsInteger(TbHandlers[2], "X_IHistoria") == x_i_wagecomponent && !TableEOF(TbHandlers[2]))
+                while (GetTableFieldAsInteger(TbHandlers[2], "X_IHistoria") == historyId && !TableEOF(TbHandlers[2]))
                 {
                     var SkladnikR2PId = GetTableFieldAsInteger(TbHandlers[2], "X_ISkladnik");
 
@@ -488,7 +488,7 @@ namespace AppBackend
                             // Tryb OVERIDE: składnika nie ma w HR Premium to dopisz
                             if (Config.System.ImportMode == ImportMode.OVERRIDE)
                             {
-                                if (AddComponentToDb(x_f7, x_i_wagecomponent, comp, notifications))
+                                if (AddComponentToDb(x_f7, historyId, comp, notifications))
                                 {
                                     add++;
                                 }
@@ -548,7 +548,7 @@ namespace AppBackend
                     {
                         // In modes other than OVERRIDE and ONLY_OVERRIDE, every source component
                         // is inserted without looking at existing records.
-                        if (AddComponentToDb(x_f7, x_i_wagecomponent, comp, notifications))
+                        if (AddComponentToDb(x_f7, historyId, comp, notifications))
                         {
                             add++;
                         }

@@ -52,9 +52,8 @@ namespace AppBackend
         /// </summary>
         public GalvedexXMLSourceDataFileReaderConfig ReadConfigFromXmlNode(XPathNavigator config)
         {
-            // This local shadows the Config field, so the field is not set by this method. Only
-            // the constructor that calls it assigns the result.
-            GalvedexXMLSourceDataFileReaderConfig Config = new GalvedexXMLSourceDataFileReaderConfig();
+            // The result is returned and not stored in the Config field; the callers assign it.
+            GalvedexXMLSourceDataFileReaderConfig readerConfig = new GalvedexXMLSourceDataFileReaderConfig();
 
             if (config == null)
             {
@@ -76,7 +75,7 @@ namespace AppBackend
             }
 
             GalvedexXMLSourceDataFileReaderConfig.WorkerConf workerCfg = new GalvedexXMLSourceDataFileReaderConfig.WorkerConf();
-            Config.Worker = workerCfg;
+            readerConfig.Worker = workerCfg;
 
             // The three arrays are parallel. The query, tag name and label at each index describe
             // the same field, so they must be reordered together.
@@ -288,7 +287,7 @@ namespace AppBackend
             {
                 throw new ConfigValidateException();
             }
-            return Config;
+            return readerConfig;
         }
 
         /// <summary>

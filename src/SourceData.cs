@@ -47,7 +47,7 @@ namespace AppBackend
                 {
                     var existingWageComponentsAfterAggregation = new List<ISourceDataWorkerWageComponent>();
 
-                    var existingWageComponasnts = existingWorker.WageComponents.ToList();
+                    var existingWageComponents = existingWorker.WageComponents.ToList();
                     foreach (var comp in worker.WageComponents)
                     {
                         // GetByGalvedexNr is called for every component, and its result is used
@@ -57,7 +57,7 @@ namespace AppBackend
                             // Components already held by the worker are matched on number and date
                             // range, ignoring the amount. For example, 100 and 50 for the same
                             // number and dates become 150.
-                            var existingComponent = existingWageComponasnts.Find(x => x.Number == comp.Number && x.StartDate == comp.StartDate && x.EndDate == comp.EndDate);
+                            var existingComponent = existingWageComponents.Find(x => x.Number == comp.Number && x.StartDate == comp.StartDate && x.EndDate == comp.EndDate);
                             if (existingComponent is null)
                             {
                                 // Add component
