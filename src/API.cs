@@ -354,7 +354,7 @@ namespace AppBackend
                     wykonaneSkladniki++;
                     // The list is rebuilt with ToList() on every access, so each iteration costs
                     // O(n). The order set at the sort above is kept.
-                    var comp = (SourceDataWorkerWageComponent)worker.WageComponents.ToList()[iter];
+                    var comp = worker.WageComponents.ToList()[iter];
 
                     var identicalWithNextOne = false;
                     // On the last element, iter + 1 is past the end and the indexer throws. The
@@ -362,7 +362,7 @@ namespace AppBackend
                     // item of a run of duplicates.
                     try
                     {
-                        var nextComp = (SourceDataWorkerWageComponent)worker.WageComponents.ToList()[iter + 1];
+                        var nextComp = worker.WageComponents.ToList()[iter + 1];
                         identicalWithNextOne = comp.StartDate == nextComp.StartDate && comp.EndDate == nextComp.EndDate && comp.Number == nextComp.Number;
                     }
                     catch
@@ -373,8 +373,6 @@ namespace AppBackend
 
                     if (Config.System.ImportMode == ImportMode.OVERRIDE || Config.System.ImportMode == ImportMode.ONLY_OVERRIDE)
                     {
-                        Config.WageComponentMappings.GetByGalvedexNr(comp.Number);
-
                         // nadpisz napotkany
                         if (!Config.System.OnlyExactOverlapping)
                         {
@@ -623,9 +621,7 @@ namespace AppBackend
                 }
                 catch (System.Xml.XmlException ex)
                 {
-                    INotification notification;
-                    notification = new Notification(NotificationType.EXCEPTION, "SOURCE_FILE_XML_EXCEPTION", ex.Message, ex.Message);
-                    Notification?.Invoke(this, notification);
+                    Notification?.Invoke(this, new Notification(NotificationType.EXCEPTION, "SOURCE_FILE_XML_EXCEPTION", ex.Message, ex.Message));
                 }
             }
             Notification?.Invoke(this, new Notification(NotificationType.INFO, "READ_SOURCE_FILE_END", $"(Faza 2/{Config.System.PhaseCount}: WER_DANE) Zakończono weryfikację plików z danymi źródłowymi", $"(Faza 2/{Config.System.PhaseCount}: WER_DANE) Zakończono weryfikację plików z danymi źródłowymi"));
@@ -658,38 +654,28 @@ namespace AppBackend
             catch (ConfigNodeNotFoundException ex)
             {
                 IsErrorReadConfig = true;
-                INotification notification;
-                notification = new Notification(NotificationType.EXCEPTION, ex.Code, ex.Message, ex.DevMessage);
-                Notification?.Invoke(this, notification);
+                Notification?.Invoke(this, new Notification(NotificationType.EXCEPTION, ex.Code, ex.Message, ex.DevMessage));
             }
             catch (ConfigAttribNotFoundException ex)
             {
                 IsErrorReadConfig = true;
-                INotification notification;
-                notification = new Notification(NotificationType.EXCEPTION, ex.Code, ex.Message, ex.DevMessage);
-                Notification?.Invoke(this, notification);
+                Notification?.Invoke(this, new Notification(NotificationType.EXCEPTION, ex.Code, ex.Message, ex.DevMessage));
             }
             catch (ConfigNotFoundException ex)
             {
                 IsErrorReadConfig = true;
-                INotification notification;
-                notification = new Notification(NotificationType.EXCEPTION, ex.Code, ex.Message, ex.DevMessage);
-                Notification?.Invoke(this, notification);
+                Notification?.Invoke(this, new Notification(NotificationType.EXCEPTION, ex.Code, ex.Message, ex.DevMessage));
             }
             catch (System.Xml.XmlException ex)
             {
                 var message = "BŁĄD: Ładowanie przerwane - " + ex.Message;
                 IsErrorReadConfig = true;
-                INotification notification;
-                notification = new Notification(NotificationType.EXCEPTION, "CONFIG_XML_EXCEPTION", message, message);
-                Notification?.Invoke(this, notification);
+                Notification?.Invoke(this, new Notification(NotificationType.EXCEPTION, "CONFIG_XML_EXCEPTION", message, message));
             }
             catch (ConfigValidateException ex)
             {
                 IsErrorValidateConfig = true;
-                INotification notification;
-                notification = new Notification(NotificationType.EXCEPTION, ex.Code, ex.Message, ex.DevMessage);
-                Notification?.Invoke(this, notification);
+                Notification?.Invoke(this, new Notification(NotificationType.EXCEPTION, ex.Code, ex.Message, ex.DevMessage));
             }
             ConfigurationChanged?.Invoke(this, Config);
 

@@ -552,8 +552,7 @@ namespace AppBackend
             SourceWageComponent.EndDate = (DateTime)values[2];
             SourceWageComponent.Amount = (decimal)values[3];
 
-            IWageComponentMapping wcMapping;
-            wcMapping = _mainConfig.WageComponentMappings.GetByGalvedexNr(SourceWageComponent.Number);
+            IWageComponentMapping wcMapping = _mainConfig.WageComponentMappings.GetByGalvedexNr(SourceWageComponent.Number);
             // The mapping exists at this point because the number was checked above. The numeric
             // fallback only covers a mapping that disappears between the two lookups.
             SourceWageComponent.Name = wcMapping != null ? wcMapping.Name : SourceWageComponent.Number.ToString();
@@ -693,8 +692,7 @@ namespace AppBackend
             SourceWageComponent.EndDate = (DateTime)values[2];
             SourceWageComponent.Amount = (decimal)values[3];
 
-            IWageComponentMapping wcMapping;
-            wcMapping = _mainConfig.WageComponentMappings.GetByGalvedexNr(SourceWageComponent.Number);
+            IWageComponentMapping wcMapping = _mainConfig.WageComponentMappings.GetByGalvedexNr(SourceWageComponent.Number);
             SourceWageComponent.Name = wcMapping != null ? wcMapping.Name : SourceWageComponent.Number.ToString();
 
             return SourceWageComponent;

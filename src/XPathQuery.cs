@@ -69,8 +69,7 @@ namespace AppBackend
             {
                 try
                 {
-                    var node = relativeNode.SelectSingleNode(Query);
-                    return node;
+                    return relativeNode.SelectSingleNode(Query);
                 }
                 catch (XPathException)
                 {
