@@ -827,9 +827,9 @@ namespace AppBackend
                 var usePesel = false;
 
                 var filterCounter = 0;
-                // Six slots cover the field flags. PESEL uses the query instead, so at most four
-                // are filled.
-                object[] filters = new object[6];
+                // One slot per field flag. PESEL uses the query instead, so at most five are
+                // filled.
+                object[] filters = new object[WorkerSetMappings.CriteriaSize];
                 var filtersText = "";
 
                 if (workerSetMapping.X_I)

@@ -331,9 +331,8 @@ namespace AppBackend
                 null, null, null, null, null
             };
 
-            // The size must match the queries array. The casts below read slots 0 to 5 by
-            // position.
-            object[] values = new object[6];
+            // The casts below read slots 0 to 5 by position.
+            object[] values = new object[queries.Length];
             string value;
             XPathNavigator node;
             for (int i = 0; i < queries.Length; i++)
@@ -444,7 +443,7 @@ namespace AppBackend
             // warning branch after it is not reached with these settings.
             bool[] isRequired = new bool[] { true, true, true, true };
 
-            object[] values = new object[4];
+            object[] values = new object[queries.Length];
             string value;
             XPathNavigator node;
             for (int i = 0; i < queries.Length; i++)
@@ -589,7 +588,7 @@ namespace AppBackend
             // With every field required, a missing field skips the virtual diet entry.
             bool[] isRequired = new bool[] { true, true, true, true };
 
-            object[] values = new object[4];
+            object[] values = new object[queries.Length];
             string value;
             XPathNavigator node;
             for (int i = 0; i < queries.Length; i++)
