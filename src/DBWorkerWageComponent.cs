@@ -3,8 +3,8 @@ using System;
 namespace AppBackend
 {
     /// <summary>
-    /// This component of the wage of a worker consists of the percentage of the wage the worker already earned (Amount)
-    /// as well as the time that has passed (StartDate - EndDate)
+    /// A copy of a worker's periodic wage component read from R2P, which the import compares with
+    /// the source components
     /// </summary>
     public class DBWorkerWageComponent
     {
@@ -14,40 +14,39 @@ namespace AppBackend
         public int ID { get; set; }
 
         /// <summary>
-        /// This is the right to payment id (with which the wage component is associated with)
+        /// Id of the component in R2P (X_ISkladnik)
         /// </summary>
         public int R2PId { get; set; }
 
         /// <summary>
-        /// The worker number is based on the positioning;
-        /// "ID Future" - registered user ids can only be known at a later point in the flow than the wages will then be calculated
+        /// Number of the component in the source files (NrGalvedex), taken from the mapping of R2PId
         /// </summary>
         public int Number { get; set; }
 
         /// <summary>
-        /// This is the start of the runtime for the wage component (not of the work being done)
+        /// This is the start of the period of the wage component (not of the work being done)
         /// </summary>
         public DateTime StartDate { get; set; }
 
         /// <summary>
-        /// This is the end of the runtime for the wage component (not of the work being done)
+        /// This is the end of the period of the wage component (not of the work being done)
         /// </summary>
         public DateTime EndDate { get; set; }
 
         /// <summary>
-        /// The amount that we can pay based on 
-        /// amount.
+        /// The amount of the component (Kwota)
         /// </summary>
         public decimal Amount { get; set; }
 
         /// <summary>
-        /// Whether the Amount was recalculated
+        /// Whether the record was edited or deleted in this import, so no later source component
+        /// matches it
         /// </summary>
         public bool Changed { get; set; }
 
         /// <summary>
-        /// Changed is not set here, so a new component starts with Changed false until a
-        /// recalculation sets it.
+        /// Changed is not set here, so a new component starts with Changed false until the import
+        /// edits or deletes its record.
         /// </summary>
         public DBWorkerWageComponent(int id, int r2pid, int number, DateTime startdate, DateTime enddate, decimal amount)
         {

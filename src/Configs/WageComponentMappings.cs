@@ -201,7 +201,7 @@ namespace AppBackend.Configs
         public string Name { get; set; }
 
         /**
-         * ID of galvedexNr for R2P.
+         * Number of the wage component used by a Source (NrGalvedex).
          */
         public int? GalvedexNr { get; set; }
 
